@@ -151,20 +151,20 @@ namespace BridaZa
                                         if (updatedRegistry)
                                         {
                                             Console.WriteLine("Found {0}. Removing value {1}.",
-                                                matchEntry.parentKey.ToString() + "\\" + subKey,
+                                                matchEntry.parentKey.ToString() + "\\" + matchEntry.subKey + subKey,
                                                 matchEntry.valueName);
                                         }
                                     } else {
                                         if (updatedRegistry)
                                         {
                                             Console.WriteLine("Found {0}. Writing data to value {1}.",
-                                                matchEntry.parentKey.ToString() + "\\" + subKey,
+                                                matchEntry.parentKey.ToString() + "\\" + matchEntry.subKey + subKey,
                                                 matchEntry.valueName);
                                         }
                                         else
                                         {
                                             Console.WriteLine("Found {0}. Verified data exists.",
-                                                matchEntry.parentKey.ToString() + "\\" + subKey);
+                                                matchEntry.parentKey.ToString() + "\\" + matchEntry.subKey + subKey);
                                         }
                                     }
                                 }
