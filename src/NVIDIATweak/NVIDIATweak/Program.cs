@@ -111,8 +111,8 @@ namespace BridaZa
                             {
                                 string subKey = subKey0 + subKey1;
                                 RegistryKey deviceKey = parentKey.OpenSubKey(subKey, true);
-                                string deviceControl = deviceKey.GetValue(matchEntry.valueNameMatch).ToString();
-                                if (deviceControl.StartsWith(matchEntry.valueMatch))
+                                string deviceDescription = deviceKey.GetValue(matchEntry.valueNameMatch).ToString();
+                                if (deviceDescription.StartsWith(matchEntry.valueMatch))
                                 {
                                     // If this is a Tweakable NVidia Card.
                                     object valueData = deviceKey.GetValue(matchEntry.valueName);
