@@ -103,13 +103,13 @@ namespace BridaZa
                 {
                     RegistryKey parentKey = matchEntry.parentKey.OpenSubKey(matchEntry.subKey, true);
                     // Search for key matching value.
-                    foreach (string subKey0 in parentKey.GetSubKeyNames())
+                    foreach (string adapterSubKey in parentKey.GetSubKeyNames())
                     {
-                        foreach (string subKey1 in matchEntry.subKeys)
+                        foreach (string deviceSubKey in matchEntry.subKeys)
                         {
                             try
                             {
-                                string subKey = subKey0 + subKey1;
+                                string subKey = adapterSubKey + deviceSubKey;
                                 RegistryKey deviceKey = parentKey.OpenSubKey(subKey, true);
                                 string deviceDescription = deviceKey.GetValue(matchEntry.valueNameMatch).ToString();
                                 if (deviceDescription.StartsWith(matchEntry.valueMatch))
