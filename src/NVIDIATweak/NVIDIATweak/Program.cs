@@ -192,34 +192,34 @@ namespace BridaZa
                     // Try must be inside so can catch possible exception.
                     try
                     {
-                        bool success2 = false;
+                        bool entrySuccess = false;
                         RegistryKey subKey = entry.parentKey.OpenSubKey(entry.subKey, true);
                         object valueData = subKey.GetValue(entry.valueName);
                         if (valueData == null) // Didn't find value name.
                         {
                             if (removingValues)
                             {
-                                success2 = true;
+                                entrySuccess = true;
                             }
                             else
                             {
                                 subKey.SetValue(entry.valueName, entry.value, entry.kind);
-                                updatedRegistry = success2 = true;
+                                updatedRegistry = entrySuccess = true;
                             }
                         }
                         else if (removingValues) // Found value name need to delete it.
                         {
                             subKey.DeleteValue(entry.valueName);
-                            updatedRegistry = success2 = true;
+                            updatedRegistry = entrySuccess = true;
                         }
                         else if (!valueData.Equals(entry.value)) // Found valueName but value is wrong.
                         {
                             subKey.SetValue(entry.valueName, entry.value, entry.kind);
-                            updatedRegistry = success2 = true;
+                            updatedRegistry = entrySuccess = true;
                         }
                         else // Found valueName and right value
                         {
-                            success2 = true;
+                            entrySuccess = true;
                         }
 
                         // Tell the user what happened.
@@ -247,7 +247,7 @@ namespace BridaZa
                                     entry.parentKey.ToString() + "\\" + entry.subKey);
                             }
                         }
-                        if (!success2)
+                        if (!entrySuccess)
                         {
                             success = false;
                         }
